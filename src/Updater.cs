@@ -29,7 +29,7 @@ internal static class Updater
     /// 查询最新版本。
     public static async Task<UpdateCheckResult> CheckAsync(CancellationToken ct = default)
     {
-        var baseUrl = UpdateBaseUrl;
+        var baseUrl = Environment.GetEnvironmentVariable("AUTOLISTSI_UPDATE_URL") ?? UpdateBaseUrl;
         var token = string.Empty;
         using var req = new HttpRequestMessage(HttpMethod.Get, baseUrl + "/api/app/latest");
         if (!string.IsNullOrWhiteSpace(token)) req.Headers.TryAddWithoutValidation("Authorization", "Bearer " + token);
