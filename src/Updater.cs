@@ -211,7 +211,7 @@ foreach ($item in $items) {
     $ok = $false
     for ($i = 0; $i -lt 40; $i++) {
         try {
-            Move-Item -LiteralPath $src -Destination (Join-Path $backup $item) -Force
+            Move-Item -LiteralPath $src -Destination (Join-Path $backup $item) -Force -ErrorAction Stop
             $ok = $true
             break
         } catch {
@@ -233,16 +233,16 @@ try {
     foreach ($item in $items) {
         $from = Join-Path $stage $item
         if (Test-Path -LiteralPath $from) {
-            Move-Item -LiteralPath $from -Destination (Join-Path $tool $item) -Force
+            Move-Item -LiteralPath $from -Destination (Join-Path $tool $item) -Force -ErrorAction Stop
         } elseif (Test-Path -LiteralPath (Join-Path $backup $item)) {
-            Move-Item -LiteralPath (Join-Path $backup $item) -Destination (Join-Path $tool $item) -Force
+            Move-Item -LiteralPath (Join-Path $backup $item) -Destination (Join-Path $tool $item) -Force -ErrorAction Stop
         }
     }
     $replaced = $true
 } catch {
-    # 替换失败时回滚，避免工具目录丢失
+    # 替换失败时回滚，避免工具目录丢失；已从备份移回的项不删
     foreach ($item in $items) {
-        try { if (Test-Path -LiteralPath (Join-Path $tool $item)) { Remove-Item -LiteralPath (Join-Path $tool $item) -Recurse -Force } } catch { }
+        try { if ((Test-Path -LiteralPath (Join-Path $tool $item)) -and ($moved -notcontains $item -or (Test-Path -LiteralPath (Join-Path $backup $item)))) { Remove-Item -LiteralPath (Join-Path $tool $item) -Recurse -Force } } catch { }
         try { if (Test-Path -LiteralPath (Join-Path $backup $item)) { Move-Item -LiteralPath (Join-Path $backup $item) -Destination (Join-Path $tool $item) -Force } } catch { }
     }
 }

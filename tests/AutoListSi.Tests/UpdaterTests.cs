@@ -95,8 +95,52 @@ public class UpdaterTests
         var parent = Directory.CreateTempSubdirectory("autolistsi-").FullName;
         var tool = Path.Combine(parent, "tool");
         Directory.CreateDirectory(Path.Combine(tool, "node_modules"));
+        Directory.CreateDirectory(Path.Combine(tool, "bin"));
+        File.WriteAllText(Path.Combine(tool, "bin", "old.dll"), "old");
         File.WriteAllText(Path.Combine(tool, "AutoListSi.exe"), "old");
-        var zip = Zip("AutoListSi.exe", "#!/bin/sh\necho \"$@\" > \"$(dirname \"$0\")/started.txt\"\n");
+        // bin 被占用：脚本移走 AutoListSi.exe 后才放开，脚本要重试到它能移动为止。
+        Lock(Path.Combine(tool, "bin"), true);
+        await RunProgram(tool, Zip("AutoListSi.exe", Starter, "bin/new.dll", "new"));
+        for (var i = 0; i < 600 && !Directory.GetDirectories(parent, ".AutoListSi-backup-*").Any(d => File.Exists(Path.Combine(d, "AutoListSi.exe"))); i++)
+            await Task.Delay(100);
+        await Task.Delay(1000);
+        Lock(Path.Combine(tool, "bin"), false);
+        var started = Path.Combine(tool, "started.txt");
+        for (var i = 0; i < 60 && !(File.Exists(started) && Directory.GetDirectories(parent, ".AutoListSi-*").Length == 0); i++)
+            await Task.Delay(1000);
+        Assert.Equal("--tool-dir " + tool, File.ReadAllText(started).Trim());
+        Assert.True(Directory.Exists(Path.Combine(tool, "node_modules")));
+        Assert.Equal([Path.Combine(tool, "bin", "new.dll")], Directory.GetFileSystemEntries(Path.Combine(tool, "bin")));
+        Assert.Empty(Directory.GetDirectories(parent, ".AutoListSi-*"));
+    }
+
+    [Fact]
+    public async Task ScriptRollsBackWhenStagedItemCannotMove()
+    {
+        var parent = Directory.CreateTempSubdirectory("autolistsi-").FullName;
+        var tool = Path.Combine(parent, "tool");
+        Directory.CreateDirectory(Path.Combine(tool, "node_modules"));
+        File.WriteAllText(Path.Combine(tool, "AutoListSi.exe"), "old");
+        File.WriteAllText(Path.Combine(tool, "AutoListSi.exe.config"), "old");
+        await RunProgram(tool, Zip("AutoListSi.exe", Starter, "bin/new.dll", "new"));
+        // 暂存的 bin 移不动：此前放入的新文件撤回，从备份移回的旧文件保留。
+        var bin = Path.Combine(Directory.GetDirectories(parent, ".AutoListSi-update-*").Single(), "bin");
+        Lock(bin, true);
+        for (var i = 0; i < 60 && Directory.GetDirectories(parent, ".AutoListSi-backup-*").Length == 0; i++)
+            await Task.Delay(1000);
+        await Task.Delay(6000);
+        Lock(bin, false);
+        Assert.Equal("old", File.ReadAllText(Path.Combine(tool, "AutoListSi.exe")));
+        Assert.Equal("old", File.ReadAllText(Path.Combine(tool, "AutoListSi.exe.config")));
+        Assert.True(Directory.Exists(Path.Combine(tool, "node_modules")));
+        Assert.False(File.Exists(Path.Combine(tool, "started.txt")));
+    }
+
+    const string Starter = "#!/bin/sh\necho \"$@\" > \"$(dirname \"$0\")/started.txt\"\n";
+
+    /// 以子进程运行程序：从假后端取到 9.0.0 的升级包，交给脚本后正常退出。
+    static async Task RunProgram(string tool, byte[] zip)
+    {
         using var backend = new FakeBackend().Answer("/api/app/latest", 200, Manifest("9.0.0", zip, "/p.zip")).Answer("/p.zip", 200, zip);
         var psi = new ProcessStartInfo("dotnet") { ArgumentList = { typeof(Updater).Assembly.Location, "--tool-dir", tool } };
         psi.Environment["AUTOLISTSI_UPDATE_URL"] = backend.BaseUrl;
@@ -104,13 +148,10 @@ public class UpdaterTests
         using var child = Process.Start(psi)!;
         await child.WaitForExitAsync(new CancellationTokenSource(TimeSpan.FromMinutes(1)).Token);
         Assert.Equal(0, child.ExitCode);
-        var started = Path.Combine(tool, "started.txt");
-        for (var i = 0; i < 60 && !(File.Exists(started) && Directory.GetDirectories(parent, ".AutoListSi-*").Length == 0); i++)
-            await Task.Delay(1000);
-        Assert.Equal("--tool-dir " + tool, File.ReadAllText(started).Trim());
-        Assert.True(Directory.Exists(Path.Combine(tool, "node_modules")));
-        Assert.Empty(Directory.GetDirectories(parent, ".AutoListSi-*"));
     }
+
+    /// Linux 上用不可变属性代替 Windows 的文件占用：加上后连 root 也不能移动它。
+    static void Lock(string path, bool locked) => Process.Start("chattr", [locked ? "+i" : "-i", path]).WaitForExit();
 
     static void UseBackend(string url) => Environment.SetEnvironmentVariable("AUTOLISTSI_UPDATE_URL", url);
 
@@ -120,16 +161,19 @@ public class UpdaterTests
         data = new { version, notes = "说明", sha256 = Convert.ToHexString(SHA256.HashData(zip)), size = zip.LongLength, downloadUrl, releasedAt = "2026-12-01" },
     });
 
-    /// 只含一个文件的 zip，条目权限为 755（升级包里的程序要能直接执行）。
-    static byte[] Zip(string name, string text)
+    /// 按“名称、内容”成对给出文件的 zip，条目权限为 755（升级包里的程序要能直接执行）。
+    static byte[] Zip(params string[] namesAndTexts)
     {
         var ms = new MemoryStream();
         using (var archive = new ZipArchive(ms, ZipArchiveMode.Create))
         {
-            var entry = archive.CreateEntry(name);
-            entry.ExternalAttributes = Convert.ToInt32("100755", 8) << 16;
-            using var writer = new StreamWriter(entry.Open());
-            writer.Write(text);
+            for (var i = 0; i < namesAndTexts.Length; i += 2)
+            {
+                var entry = archive.CreateEntry(namesAndTexts[i]);
+                entry.ExternalAttributes = Convert.ToInt32("100755", 8) << 16;
+                using var writer = new StreamWriter(entry.Open());
+                writer.Write(namesAndTexts[i + 1]);
+            }
         }
         return ms.ToArray();
     }
