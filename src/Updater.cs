@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.IO.Compression;
 using System.Reflection;
 using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json;
 
 namespace AutoListSi.Shell;
@@ -10,7 +11,7 @@ namespace AutoListSi.Shell;
 /// 升级包是独立 zip，只含程序文件：下载 → sha256 校验 → 暂存 → 退出 → 外部脚本把暂存目录在旧目录旁替换(旧目录更名备份) → 重新启动 → 成功后删备份。
 internal static class Updater
 {
-    static readonly HttpClient Http = new() { Timeout = System.Threading.Timeout.InfiniteTimeSpan };
+    static readonly HttpClient Http = new() { Timeout = Timeout.InfiniteTimeSpan };
     const string UpdateBaseUrl = "https://updateserver.example";
 
     /// 当前运行版本：取自 AssemblyInformationalVersion（去掉 + 之后的部分）。
@@ -166,7 +167,7 @@ internal static class Updater
         if (!File.Exists(Path.Combine(stage, "AutoListSi.exe")))
             throw new InvalidOperationException("升级包内容不正确：缺少 AutoListSi.exe");
         var script = Path.Combine(Path.GetTempPath(), "autolistsi-update-" + tag + ".ps1");
-        File.WriteAllText(script, BuildScript(toolDir, stage, backup, script), new System.Text.UTF8Encoding(true));
+        File.WriteAllText(script, BuildScript(toolDir, stage, backup, script), new UTF8Encoding(true));
         var psi = new ProcessStartInfo("powershell.exe")
         {
             Arguments = "-NoProfile -ExecutionPolicy Bypass -WindowStyle Hidden -File \"" + script + "\"",
